@@ -1,0 +1,13 @@
+using System.Runtime.Serialization;
+
+namespace Uno.LSP.Roslyn.Messages
+{ 
+    /// <summary>
+    /// Symbols resolved for a compiled binding; the array may be null.
+    /// </summary>
+    public class FindXBindResult
+    {
+        [DataMember(Name = "symbols")]
+        public RoslynSymbol[]? Symbols { get; set; }
+    }
+}

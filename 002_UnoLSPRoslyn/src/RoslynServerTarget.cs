@@ -11,11 +11,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using StreamJsonRpc;
 using Uno.Disposables;
-using Uno.LanguageServer;
 using Uno.LSP.Roslyn.Extensions;
 using Uno.LSP.Roslyn.Helpers;
 using Uno.LSP.Roslyn.Messages;
-using Uno.SourceGeneration.Host;
 
 namespace Uno.LSP.Roslyn;
 

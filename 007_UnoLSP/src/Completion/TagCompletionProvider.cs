@@ -3,6 +3,8 @@ using Microsoft.VisualStudio.LanguageServer.Protocol;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Uno.LSP.Extensions;
+using Uno.LSP.Text;
 
 namespace Uno.LSP.Completion
 {

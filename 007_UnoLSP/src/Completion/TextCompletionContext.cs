@@ -22,14 +22,13 @@ namespace Uno.LSP.Completion
 			Node = node;
 			Position = position;
 
-			// On a text literal the character before the cursor is looked up instead, so typing at
-			// the end of a word resolves to the word rather than whatever follows it; at column 0
-			// there is nothing before it to use.
+			// On a text literal the node of the character before the cursor is used instead, so
+			// typing at the end of a word resolves to the word rather than whatever follows it; at
+			// column 0 there is nothing before it to use. Position stays the cursor's.
 			if (Node?.Kind == SyntaxKind.XmlTextLiteralToken && CompletionParams.Position.Character > 0)
 			{
-				(node, position) = OpenedDocument.FindNode(CompletionParams.Position.Line, CompletionParams.Position.Character - 1);
+				(node, _) = OpenedDocument.FindNode(CompletionParams.Position.Line, CompletionParams.Position.Character - 1);
 				Node = node;
-				Position = position;
 			}
 		}
 

@@ -39,7 +39,8 @@ namespace Uno.LSP.Completion
 			if (nodeDetails == null)
 				return null;
 
-			string tagName = ((INamedXmlNode)xmlNodeSyntax).Name;
+			// The name without its prefix: the prefix only chose XmlNs.
+			string tagName = nodeDetails.Value.Name!;
 			var result = await context.Server.FindTypeMemberNameStartingWithAsync(new Roslyn.Messages.FindTypeMemberNameStartingWithParams
 			{
 				XmlNs = nodeDetails.Value.XmlNs,

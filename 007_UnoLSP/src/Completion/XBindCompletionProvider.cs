@@ -108,7 +108,7 @@ public class XBindCompletionProvider : ICompletionProvider
 			{
 				DataTypeName = dataTypeTypeName,
 				DataTypeNs = dataTypeNamespace,
-				XmlNs = details.Xmlns,
+				XmlNs = details.XmlNs,
 				TypeName = dataTypeNode.Name,
 				PropertyName = propertyName,
 				DocumentClassName = GetDocumentClassName(context.OpenedDocument)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Language.Xml;
 using Uno.Collections;
-using Uno.Extensions;
 
 namespace Uno.LSP.Text
 {
@@ -13,7 +12,7 @@ namespace Uno.LSP.Text
 		/// Splits a prefixed name such as "x:Key" into prefix "x" and name "Key"; nodes without a
 		/// name take the prefix from an XmlPrefixSyntax parent and leave name empty.
 		/// </summary>
-		public static (string? ns, string? nsUri, string? name, string? xmlName)? FindNodeDetails(this XmlNodeSyntax? node)
+		public static (string? NamePrefix, string? XmlNs, string? Name, string? xmlName)? FindNodeDetails(this XmlNodeSyntax? node)
 		{
 			var ns = "";
 			var name = "";

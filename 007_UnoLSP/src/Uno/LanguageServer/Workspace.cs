@@ -24,7 +24,7 @@ namespace Uno.LanguageServer
 	/// Owns the helper host process, its pipe and the current worker; all document and completion
 	/// calls are serialized through one async lock so they never interleave with a project change.
 	/// </summary>
-	internal class Workspace
+	internal class Workspace : ILanguageServer
 	{
 
 		private readonly IServiceProvider _serviceProvider;
@@ -240,8 +240,10 @@ namespace Uno.LanguageServer
 
 			// Attaching this object lets the host call back methods marked JsonRpcMethod, such as
 			// reportEvent.
-			_rpc = JsonRpc.Attach(_pipeServer, this);
+			_rpc = new JsonRpc(_pipeServer);
+			_rpc.AddLocalRpcTarget<ILanguageServer>(this, null);
 			_roslynServer = _rpc.Attach<IRoslynServer>();
+			_rpc.StartListening();
 
 			return _roslynServer;
 		}

@@ -33,4 +33,15 @@ public static class SampleCopy
 		await Process.Start("dotnet", $"restore \"{Path.Combine(to, "Sample.App")}\"")!.WaitForExitAsync();
 		return to;
 	}
+
+	/// <summary>
+	/// Waits, 30 s at most, until the Roslyn host has reported the event.
+	/// </summary>
+	public static async Task WaitForEventAsync(List<string> events, string eventName)
+	{
+		for (var i = 0; i < 300 && !events.Contains(eventName); i++)
+		{
+			await Task.Delay(100);
+		}
+	}
 }

@@ -155,13 +155,12 @@ public class RoslynHostTests(HostFixture host) : IClassFixture<HostFixture>
 	[Fact]
 	public async Task EditingASourceFile_Recompiles()
 	{
+		// Edits are seen once the host watches the project's files.
+		await SampleCopy.WaitForEventAsync(host.Events, "RoslynServerTarget.CompilationLoop.WaitForChanges");
 		var file = host.AppProject("MainPage.cs");
 		File.WriteAllText(file, File.ReadAllText(file).Replace("public int Counter;", "public int Counter;\n\t\tpublic string Added { get; set; }"));
 
-		for (var i = 0; i < 300 && !host.Events.Contains("RoslynServerTarget.CompilationLoop.CompilationDone"); i++)
-		{
-			await Task.Delay(100);
-		}
+		await SampleCopy.WaitForEventAsync(host.Events, "RoslynServerTarget.CompilationLoop.CompilationDone");
 
 		var result = await host.Server.FindXBindAsync(new FindXBindParams { XmlNs = HostFixture.Presentation, TypeName = "Panel", PropertyName = "Title", DocumentClassName = "Sample.App.MainPage" });
 		Assert.Contains("Added", Names(result.Symbols));

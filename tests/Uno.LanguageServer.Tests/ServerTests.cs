@@ -120,13 +120,12 @@ public class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
 	[Fact]
 	public async Task EditingASourceFile_ReportsTheCompile_AndOffersTheNewMember()
 	{
+		// Edits are seen once the host watches the project's files.
+		await SampleCopy.WaitForEventAsync(server.Events, "RoslynServerTarget.CompilationLoop.WaitForChanges");
 		var file = Path.Combine(server.Sample, "Sample.App", "MainPage.cs");
 		File.WriteAllText(file, File.ReadAllText(file).Replace("public int Counter;", "public int Counter;\n\t\tpublic string Added { get; set; }"));
 
-		for (var i = 0; i < 300 && !server.Events.Contains("RoslynServerTarget.CompilationLoop.CompilationDone"); i++)
-		{
-			await Task.Delay(100);
-		}
+		await SampleCopy.WaitForEventAsync(server.Events, "RoslynServerTarget.CompilationLoop.CompilationDone");
 
 		Assert.Contains("Added", await ServerFixture.CompleteAsync(server.Rpc, Page("<Panel Title=\"{x:Bind |}\" />")));
 	}

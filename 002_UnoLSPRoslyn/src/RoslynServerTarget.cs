@@ -624,7 +624,8 @@ internal class RoslynServerTarget : IRoslynServer
 
 	private HashSet<string> GetProjectFiles(string projectPath, string configuration, string targetFramework)
 	{
-		// The loader registration lasts only as long as the MSBuild evaluation inside this block.
+		// MSBuild is loadable before the evaluation inside this block; the first compile has already
+		// registered it, before this method was compiled.
 		using (AssemblyResolver.RegisterAssemblyLoader(_logger, Path.GetDirectoryName(Path.GetFullPath(projectPath))!))
 		{
 			var project = MSBuildHelper.EvaluateProject(projectPath, configuration, targetFramework);

@@ -97,10 +97,12 @@ public class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
 		Assert.Contains("using:Sample.Controls", labels);
 	}
 
-	[Fact]
-	public async Task Completion_OfAnXBindPath_GivesTheDocumentClassMembers()
+	[Theory]
+	[InlineData("Panel")]
+	[InlineData("controls:Panel")]
+	public async Task Completion_OfAnXBindPath_GivesTheDocumentClassMembers(string tag)
 	{
-		var labels = await ServerFixture.CompleteAsync(server.Rpc, Page("<Panel Title=\"{x:Bind |}\" />"));
+		var labels = await ServerFixture.CompleteAsync(server.Rpc, Page($"<{tag} Title=\"{{x:Bind |}}\" />"));
 		Assert.Contains("Greeting", labels);
 		Assert.Contains("Counter", labels);
 	}

@@ -109,7 +109,7 @@ public class XBindCompletionProvider : ICompletionProvider
 				DataTypeName = dataTypeTypeName,
 				DataTypeNs = dataTypeNamespace,
 				XmlNs = details.XmlNs,
-				TypeName = dataTypeNode.Name,
+				TypeName = details.Name,
 				PropertyName = propertyName,
 				DocumentClassName = GetDocumentClassName(context.OpenedDocument)
 			});

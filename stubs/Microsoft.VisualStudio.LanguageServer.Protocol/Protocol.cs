@@ -136,9 +136,6 @@ public class DidChangeTextDocumentParams
 [DataContract]
 public class CompletionContext
 {
-	[DataMember(Name = "triggerKind")]
-	public int TriggerKind { get; set; }
-
 	[DataMember(Name = "triggerCharacter", EmitDefaultValue = false)]
 	public string? TriggerCharacter { get; set; }
 }

@@ -38,8 +38,9 @@ public class XmlDocumentTests
 	{
 		var caret = textWithCaret.IndexOf('|');
 		var text = textWithCaret.Remove(caret, 1);
-		var document = new OpenedDocument(new TextDocumentItem { Uri = new Uri("file:///t.xaml"), LanguageId = "xaml", Text = text });
-		var parameters = new CompletionParams { TextDocument = new TextDocumentIdentifier { Uri = new Uri("file:///t.xaml") }, Position = At(text, caret) };
+		var item = new TextDocumentItem { Uri = new Uri("file:///t.xaml"), LanguageId = "xaml", Text = text };
+		var parameters = new CompletionParams { TextDocument = new TextDocumentIdentifier { Uri = item.Uri }, Position = At(text, caret) };
+		var document = new OpenedDocument(item);
 		return new TextCompletionContext(parameters, document, JsonRpc.Attach<IRoslynServer>(new MemoryStream()));
 	}
 

@@ -76,6 +76,7 @@ public class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
 	[Theory]
 	[InlineData("<Pa|\n", "Panel")]
+	[InlineData("<controls:Pa|nel />", "Panel")]
 	[InlineData("<local:|\n", "MainPage")]
 	[InlineData("<Panel |/>", "IsActive,Orientation,Title,Loaded")]
 	[InlineData("<Panel.|\n", "IsActive,Orientation,Title")]

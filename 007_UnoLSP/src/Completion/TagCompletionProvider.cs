@@ -78,7 +78,7 @@ namespace Uno.LSP.Completion
 						var result = await context.Server.FindTypeNameStartingWithAsync(new Roslyn.Messages.FindTypeNameStartingWithParams 
 						{ 
 							XmlNs = nodeDetails.Value.XmlNs, 
-							Name = element is XmlElementSyntax elementSyntax ? elementSyntax.NameNode.LocalName : element.Name
+							Name = element is XmlElementSyntax elementSyntax ? elementSyntax.NameNode.LocalName : nodeDetails.Value.Name
 						});
 						// An empty or null symbol list returns null rather than an empty array.
 						if(result.Symbols?.Length > 0)

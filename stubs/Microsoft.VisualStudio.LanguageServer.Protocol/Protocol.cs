@@ -13,9 +13,7 @@ public enum CompletionItemKind
 	None = 1,
 	Text = 1,
 	Method = 2,
-	Function = 3,
 	Delegate = 3,
-	Constructor = 4,
 	Field = 5,
 	Variable = 6,
 	Class = 7,
@@ -24,30 +22,19 @@ public enum CompletionItemKind
 	Module = 9,
 	Namespace = 9,
 	Property = 10,
-	Unit = 11,
 	Value = 12,
 	Enum = 13,
 	Keyword = 14,
-	Snippet = 15,
-	Color = 16,
-	File = 17,
 	LocalResource = 17,
 	SystemResource = 17,
-	Reference = 18,
-	Folder = 19,
-	EnumMember = 20,
-	Constant = 21,
 	Struct = 22,
 	Event = 23,
-	Operator = 24,
 	TypeParameter = 25,
 }
 
 public enum TextDocumentSyncKind
 {
-	None = 0,
 	Full = 1,
-	Incremental = 2,
 }
 
 [DataContract]

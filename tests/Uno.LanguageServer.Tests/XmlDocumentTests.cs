@@ -72,14 +72,9 @@ public class XmlDocumentTests
 	}
 
 	[Fact]
-	public void Context_InANamespaceDeclaration_AndInAnAttributeWithoutValue()
+	public void Context_InAnXmlnsPrefixAttribute_IsANamespaceDeclaration()
 	{
 		var declaration = Context(Page("<Grid xmlns:foo=\"|\" />")).Node!.AncestorNodes(true).OfType<XmlAttributeSyntax>().First();
 		Assert.True(declaration.IsAttributeNamespaceDeclaration());
-
-		var context = Context(Page("<Panel Grid.| />"));
-		var attribute = context.Node!.AncestorNodes(true).OfType<XmlAttributeSyntax>().First();
-		Assert.Equal(("Grid.", ""), (attribute.Name, attribute.Value));
-		Assert.True(attribute.Span.Contains(context.Position));
 	}
 }

@@ -12,14 +12,13 @@ namespace Uno.LSP.Roslyn.Tests;
 /// <summary>
 /// A Roslyn host process, joined as the language server joins it, on a copy of examples/Sample.
 /// </summary>
-public sealed class HostFixture : IAsyncLifetime
+public sealed class HostFixture : ReportedEvents, IAsyncLifetime
 {
 	public const string Presentation = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
 	public string Sample = null!;
 	public Process Process = null!;
 	public IRoslynServer Server = null!;
 	public InitializeReturn Initialized = null!;
-	public readonly List<string> Events = new();
 
 	public static async Task<(Process, IRoslynServer)> StartHostAsync(object? target = null)
 	{
@@ -59,15 +58,6 @@ public sealed class HostFixture : IAsyncLifetime
 	}
 
 	public string AppProject(string file) => Path.Combine(Sample, "Sample.App", file);
-
-	[JsonRpcMethod("reportEvent")]
-	public void ReportEvent(string eventName, object? payload)
-	{
-		lock (Events)
-		{
-			Events.Add(eventName);
-		}
-	}
 
 	public async Task DisposeAsync()
 	{
@@ -155,12 +145,7 @@ public class RoslynHostTests(HostFixture host) : IClassFixture<HostFixture>
 	[Fact]
 	public async Task EditingASourceFile_Recompiles()
 	{
-		// Edits are seen once the host watches the project's files.
-		await SampleCopy.WaitForEventAsync(host.Events, "RoslynServerTarget.CompilationLoop.WaitForChanges");
-		var file = host.AppProject("MainPage.cs");
-		File.WriteAllText(file, File.ReadAllText(file).Replace("public int Counter;", "public int Counter;\n\t\tpublic string Added { get; set; }"));
-
-		await SampleCopy.WaitForEventAsync(host.Events, "RoslynServerTarget.CompilationLoop.CompilationDone");
+		await host.AddMemberToMainPageAsync(host.Sample);
 
 		var result = await host.Server.FindXBindAsync(new FindXBindParams { XmlNs = HostFixture.Presentation, TypeName = "Panel", PropertyName = "Title", DocumentClassName = "Sample.App.MainPage" });
 		Assert.Contains("Added", Names(result.Symbols));

@@ -11,12 +11,11 @@ namespace Uno.LSP.Tests;
 /// The language server process on a pipe that the test owns, as the editor starts it, with the real
 /// Roslyn host on a copy of examples/Sample.
 /// </summary>
-public sealed class ServerFixture : IAsyncLifetime
+public sealed class ServerFixture : ReportedEvents, IAsyncLifetime
 {
 	public string Sample = null!;
 	public Process Process = null!;
 	public JsonRpc Rpc = null!;
-	public readonly List<string> Events = new();
 
 	public static async Task<(Process, JsonRpc)> StartAsync(object? target, string root)
 	{
@@ -37,15 +36,6 @@ public sealed class ServerFixture : IAsyncLifetime
 		Sample = await SampleCopy.CreateAsync();
 		(Process, Rpc) = await StartAsync(this, Sample);
 		await Rpc.InvokeWithParameterObjectAsync("changeProject", new { projectPath = Path.Combine(Sample, "Sample.App", "Sample.App.csproj"), targetFramework = "" });
-	}
-
-	[JsonRpcMethod("reportEvent")]
-	public void ReportEvent(string eventName, object? payload)
-	{
-		lock (Events)
-		{
-			Events.Add(eventName);
-		}
 	}
 
 	public static async Task<string[]> CompleteAsync(JsonRpc rpc, string textWithCaret, string languageId = "xaml")
@@ -123,12 +113,7 @@ public class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
 	[Fact]
 	public async Task EditingASourceFile_ReportsTheCompile_AndOffersTheNewMember()
 	{
-		// Edits are seen once the host watches the project's files.
-		await SampleCopy.WaitForEventAsync(server.Events, "RoslynServerTarget.CompilationLoop.WaitForChanges");
-		var file = Path.Combine(server.Sample, "Sample.App", "MainPage.cs");
-		File.WriteAllText(file, File.ReadAllText(file).Replace("public int Counter;", "public int Counter;\n\t\tpublic string Added { get; set; }"));
-
-		await SampleCopy.WaitForEventAsync(server.Events, "RoslynServerTarget.CompilationLoop.CompilationDone");
+		await server.AddMemberToMainPageAsync(server.Sample);
 
 		Assert.Contains("Added", await ServerFixture.CompleteAsync(server.Rpc, Page("<Panel Title=\"{x:Bind |}\" />")));
 	}

@@ -96,7 +96,8 @@ static class IOSSupport
         using var observing = CancellationTokenSource.CreateLinkedTokenSource(cts.Token);
         using var serving = CancellationTokenSource.CreateLinkedTokenSource(cts.Token);
         Task? servingTask = null;
-        // A result of null means fallback is required; 0 means observing finished normally.
+        // A result of null means fallback is required; otherwise it is the exit code, 2 when --once
+        // could not write the file.
         var fallbackRequired = await Observe(folder, runOnlyOnce, observing.Token, () => servingTask = Serve(folder, requests, serving.Token));
         if (fallbackRequired is int exitCode)
         {
@@ -152,10 +153,10 @@ static class IOSSupport
                             }
                             else
                             {
-                                SaveDevices(folder);
+                                var exitCode = SaveDevices(folder);
                                 if (runOnlyOnce)
                                 {
-                                    return 0;
+                                    return exitCode;
                                 }
 
                                 // Refresh requests are served only after a complete list has been
@@ -385,11 +386,11 @@ static class IOSSupport
         });
     }
 
-    private static void SaveDevices(string folder)
+    private static int SaveDevices(string folder)
     {
         lock (devices)
         {
-            Save(folder, devices);
+            return Save(folder, devices);
         }
     }
 

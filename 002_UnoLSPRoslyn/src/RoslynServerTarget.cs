@@ -222,7 +222,7 @@ internal class RoslynServerTarget : IRoslynServer
 				if (properties.Length == 1)
 				{
 					var pr = properties[0] as IPropertySymbol;
-					if (pr is not null && pr.Type.TypeKind.HasFlag(TypeKind.Enum))
+					if (pr is not null && pr.Type.TypeKind == TypeKind.Enum)
 					{
 						var enumValues = pr?.Type.GetMembers().Where(m => m.Kind == SymbolKind.Field).ToArray();
 						result.Symbols = enumValues.Select(m => new RoslynSymbol { Name = m.Name, SymbolType = m.Kind.ToString() }).ToArray();
@@ -251,7 +251,7 @@ internal class RoslynServerTarget : IRoslynServer
 							// Handler candidates are instance methods of the document class whose
 							// return type and parameter types match the delegate by full metadata
 							// name, in order.
-							var eventHandlersMatchingSignature = xamlComponent
+							var eventHandlersMatchingSignature = xamlComponent?
 								.GetMethods()
 								.Where(m => !m.IsStatic)
 								.Where(m => m.ReturnType.GetFullMetadataName() == returnType)
@@ -261,7 +261,7 @@ internal class RoslynServerTarget : IRoslynServer
 								);
 
 							result.IsEvent = true;
-							result.Symbols = eventHandlersMatchingSignature.Select(m => new RoslynSymbol { Name = m.Name, SymbolType = m.Kind.ToString() }).ToArray();
+							result.Symbols = eventHandlersMatchingSignature?.Select(m => new RoslynSymbol { Name = m.Name, SymbolType = m.Kind.ToString() }).ToArray() ?? Array.Empty<RoslynSymbol>();
 						}
 					}
 				}
@@ -534,7 +534,11 @@ internal class RoslynServerTarget : IRoslynServer
 			// The new state is built in full and then swapped in one reference exchange. Queries
 			// copy _sharedState into a local first, so each query sees one compilation and its
 			// matching lookups, never a mix of old and new.
-			Interlocked.Exchange(ref _sharedState, currentState);
+			// A full reload made a new workspace; the one it replaces is released.
+			if (Interlocked.Exchange(ref _sharedState, currentState).Workspace is { } previous && previous != workspace)
+			{
+				previous.Dispose();
+			}
 			_logger.LogInformation($"Compilation succeeded (KnownNamespaces: {knownNamespaces.Count}, TypeNamespaceLookup: {typesByNamespace.Count})");
 		}
 		else
@@ -607,7 +611,7 @@ internal class RoslynServerTarget : IRoslynServer
 			{
 				xmlns = a.attribute.ConstructorArguments.ElementAt(0).Value?.ToString(),
 				ns = a.attribute.ConstructorArguments.ElementAt(1).Value?.ToString(),
-				assembly = a.attribute.ConstructorArguments.ElementAt(1).Value?.ToString()
+				assembly = a.a.sym!.Name
 			});
 
 		// Registrations are grouped by XML namespace, so one xmlns maps to every CLR namespace
@@ -733,10 +737,21 @@ internal class RoslynServerTarget : IRoslynServer
 			// files in those directories are filtered out by allFiles in the handlers.
 			var directories = allFiles.Select(d => Path.GetDirectoryName(d)!).ToHashSet();
 
-			var disposable = _projectWatchers = new CompositeDisposable();
+			var disposable = new CompositeDisposable();
 			foreach (var directory in directories)
 			{
-				var watcher = new FileSystemWatcher(directory);
+				FileSystemWatcher watcher;
+				try
+				{
+					watcher = new FileSystemWatcher(directory);
+				}
+				catch
+				{
+					// A directory that does not exist yet, such as the intermediate folder before a
+					// restore: the watchers made so far are dropped and the loop retries later.
+					disposable.Dispose();
+					throw;
+				}
 
 				watcher.Changed += (s, e) =>
 				{
@@ -787,6 +802,9 @@ internal class RoslynServerTarget : IRoslynServer
 
 				watcher.EnableRaisingEvents = true;
 			}
+
+			// Set once every directory is watched, so that a failure above backs off and retries.
+			_projectWatchers = disposable;
 		}
 	}
 

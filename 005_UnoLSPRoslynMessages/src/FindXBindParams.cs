@@ -6,6 +6,7 @@ namespace Uno.LSP.Roslyn.Messages
     /// Request for compiled binding lookups, keyed by an optional data type plus the element and
     /// property being bound.
     /// </summary>
+    [DataContract]
     public class FindXBindParams
     {
         /// <summary>

@@ -67,7 +67,7 @@ public abstract class ReportedEvents
 	/// <summary>
 	/// Waits, 30 s at most, until the Roslyn host has reported the event.
 	/// </summary>
-	async Task WaitForEventAsync(string eventName)
+	public async Task WaitForEventAsync(string eventName)
 	{
 		for (var i = 0; i < 300 && !_events.Contains(eventName); i++)
 		{

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO.Pipes;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
+using Newtonsoft.Json.Linq;
 using StreamJsonRpc;
 using Uno.LSP.Roslyn.Messages;
 using Uno.LSP.Tests;
@@ -111,9 +112,10 @@ public class RoslynHostTests(HostFixture host) : IClassFixture<HostFixture>
 	[InlineData("IsActive", false, "True,False")]
 	[InlineData("Title", false, "")]
 	[InlineData("Loaded", true, "OnLoaded")]
-	public async Task FindTypeMemberValues(string member, bool isEvent, string values)
+	[InlineData("Loaded", true, "", "Sample.App.Missing")]
+	public async Task FindTypeMemberValues(string member, bool isEvent, string values, string documentClassName = "Sample.App.MainPage")
 	{
-		var result = await host.Server.FindTypeMemberValuesAsync(new FindTypeMemberValuesParams { XmlNs = HostFixture.Presentation, TypeName = "Panel", PropertyName = member, DocumentClassName = "Sample.App.MainPage" });
+		var result = await host.Server.FindTypeMemberValuesAsync(new FindTypeMemberValuesParams { XmlNs = HostFixture.Presentation, TypeName = "Panel", PropertyName = member, DocumentClassName = documentClassName });
 		Assert.Equal(isEvent, result.IsEvent);
 		Assert.Equal(values, string.Join(",", Names(result.Symbols)));
 	}
@@ -133,6 +135,14 @@ public class RoslynHostTests(HostFixture host) : IClassFixture<HostFixture>
 		Assert.Equal(["Base", "Exact", "Parameterless"], Names(result.Symbols).Order());
 	}
 
+	[Fact]
+	public async Task FindXBind_TakesTheDataTypeUnderItsWireNames()
+	{
+		var rpc = ((IJsonRpcClientProxy)host.Server).JsonRpc;
+		var result = await rpc.InvokeAsync<JObject>("findXBind", new JObject { ["xmlns"] = HostFixture.Presentation, ["typeName"] = "Panel", ["propertyName"] = "Title", ["xDataTypeNs"] = "Sample.Controls", ["xDataTypeName"] = "Panel" });
+		Assert.Equal(["IsActive", "Orientation", "Title"], result["symbols"]!.Select(s => (string)s["name"]!).Order());
+	}
+
 	[Theory]
 	[InlineData("Grid", "Row")]
 	[InlineData("Canvas", "Left")]
@@ -150,6 +160,32 @@ public class RoslynHostTests(HostFixture host) : IClassFixture<HostFixture>
 		var result = await host.Server.FindXBindAsync(new FindXBindParams { XmlNs = HostFixture.Presentation, TypeName = "Panel", PropertyName = "Title", DocumentClassName = "Sample.App.MainPage" });
 		Assert.Contains("Added", Names(result.Symbols));
 	}
+
+	[Fact]
+	public async Task AWatchedFileInAMissingFolder_IsWatchedOnceTheFolderExists()
+	{
+		var sample = await SampleCopy.CreateAsync();
+		var project = Path.Combine(sample, "Sample.App", "Sample.App.csproj");
+		File.WriteAllText(project, File.ReadAllText(project).Replace("<Page ", "<Compile Include=\"Later/Extra.cs\" />\n    <Page "));
+		var events = new HostEvents();
+		var (process, server) = await HostFixture.StartHostAsync(events);
+		Assert.True((await server.InitializeAsync(new InitializeParams { ProjectPath = project })).Result);
+
+		// The folder comes after the host's first try to watch the project, which follows initialize.
+		await Task.Delay(3000);
+		Directory.CreateDirectory(Path.Combine(sample, "Sample.App", "Later"));
+		await events.WaitForEventAsync("RoslynServerTarget.CompilationLoop.WaitForChanges");
+		File.WriteAllText(Path.Combine(sample, "Sample.App", "Later", "Extra.cs"), "namespace Sample.App; public class Extra { }");
+		await events.WaitForEventAsync("RoslynServerTarget.CompilationLoop.CompilationDone");
+		var result = await server.FindTypeNameStartingWithAsync(new FindTypeNameStartingWithParams { XmlNs = "Sample.App", Name = "Ex" });
+		Assert.Equal(["Extra"], Names(result.Symbols));
+
+		server.Exit();
+		await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+		Directory.Delete(sample, true);
+	}
+
+	class HostEvents : ReportedEvents;
 
 	[Fact]
 	public void SymbolFilters_KeepPublicInstanceMembers_ByPrefixOrExactName()

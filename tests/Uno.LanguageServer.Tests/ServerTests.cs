@@ -17,11 +17,11 @@ public sealed class ServerFixture : ReportedEvents, IAsyncLifetime
 	public Process Process = null!;
 	public JsonRpc Rpc = null!;
 
-	public static async Task<(Process, JsonRpc)> StartAsync(object? target, string root)
+	public static async Task<(Process, JsonRpc)> StartAsync(object? target, string root, string? basePath = null)
 	{
 		var name = Guid.NewGuid().ToString();
 		var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-		var process = Process.Start("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Uno.LanguageServer.dll")}\" --pipe={name} \"--basePath={SampleCopy.Root}\"")!;
+		var process = Process.Start("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Uno.LanguageServer.dll")}\" --pipe={name} \"--basePath={basePath ?? SampleCopy.Root}\"")!;
 		await pipe.WaitForConnectionAsync();
 		var rpc = JsonRpc.Attach(pipe, target);
 		var result = await rpc.InvokeWithParameterObjectAsync<InitializeResult>("initialize", new { processId = Environment.ProcessId, rootUri = Uri(root) });
@@ -75,6 +75,7 @@ public class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
 	[InlineData("<Panel IsActive=\"|\" />", "True,False")]
 	[InlineData("<Panel Loaded=\"|\" />", "OnLoaded")]
 	[InlineData("<Panel Title=\"{x:Bind Mode=|}\" />", "OneTime,OneWay,TwoWay")]
+	[InlineData("<Panel Title=\"{x:Bind Greeting}\"| />", "")]
 	[InlineData("<Panel Grid.| />", "Row")]
 	public async Task Completion(string body, string labels)
 		=> Assert.Equal(labels, string.Join(",", await ServerFixture.CompleteAsync(server.Rpc, Page(body))));
@@ -127,22 +128,57 @@ public class LifecycleTests
 	static bool Ended(int pid)
 		=> !File.Exists($"/proc/{pid}/stat") || File.ReadAllText($"/proc/{pid}/stat").Split(") ")[1].StartsWith('Z');
 
-	[Fact]
-	public async Task BeforeAProject_NothingIsOffered_AFailedLoadIsAnError_AndExitEndsBothProcesses()
-	{
-		var (process, rpc) = await ServerFixture.StartAsync(null, Path.GetTempPath());
-		Assert.Empty(await ServerFixture.CompleteAsync(rpc, Page("<Pa|\n")));
+	static Task ChangeProjectAsync(JsonRpc rpc, string projectPath)
+		=> rpc.InvokeWithParameterObjectAsync("changeProject", new { projectPath, targetFramework = "" });
 
-		await Assert.ThrowsAsync<RemoteInvocationException>(() => rpc.InvokeWithParameterObjectAsync("changeProject", new { projectPath = Path.Combine(Path.GetTempPath(), "Missing.csproj"), targetFramework = "" }));
-		var host = Assert.Single(Children(process.Id));
+	[Fact]
+	public async Task BeforeAProject_NothingIsOffered_AFailedLoadCanBeRetried_OpenDocumentsFollowTheProject_AndExitEndsTheProcesses()
+	{
+		var sample = await SampleCopy.CreateAsync();
+		var app = Path.Combine(sample, "Sample.App", "Sample.App.csproj");
+		var (process, rpc) = await ServerFixture.StartAsync(null, sample);
+		var text = Page("<controls:Pa\n");
+		var uri = ServerFixture.Uri(Path.Combine(sample, "Open.xaml"));
+		await rpc.NotifyWithParameterObjectAsync("textDocument/didOpen", new { textDocument = new { uri, languageId = "xaml", version = 1, text } });
+		var caret = At(text, text.IndexOf("Pa\n") + 2);
+		Assert.Empty(await ServerFixture.CompletionAsync(rpc, uri, caret));
+
+		File.Move(app, app + ".away");
+		await Assert.ThrowsAsync<RemoteInvocationException>(() => ChangeProjectAsync(rpc, app));
+		Assert.Single(Children(process.Id));
+
+		// The same project once it is there, then another project: the open document goes along.
+		File.Move(app + ".away", app);
+		await ChangeProjectAsync(rpc, app);
+		Assert.Equal(["Panel"], await ServerFixture.CompletionAsync(rpc, uri, caret));
+		await ChangeProjectAsync(rpc, Path.Combine(sample, "Sample.Controls", "Sample.Controls.csproj"));
+		Assert.Equal(["Panel"], await ServerFixture.CompletionAsync(rpc, uri, caret));
+		var hosts = Children(process.Id).ToArray();
 
 		Assert.Null(await rpc.InvokeAsync<object?>("shutdown"));
 		await rpc.NotifyAsync("exit");
 		await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
-		for (var i = 0; i < 300 && !Ended(host); i++)
+		for (var i = 0; i < 300 && !hosts.All(Ended); i++)
 		{
 			await Task.Delay(100);
 		}
-		Assert.True(Ended(host));
+		Assert.True(hosts.All(Ended));
+		Directory.Delete(sample, true);
+	}
+
+	[Fact]
+	public async Task AHostThatEndsBeforeOpeningItsPipe_FailsTheProjectChange()
+	{
+		var basePath = Path.Combine(Path.GetTempPath(), "host-" + Guid.NewGuid());
+		var dll = Path.Combine(basePath, "bin", "roslynhost", "net10.0", "Uno.LSP.Roslyn.Host.dll");
+		Directory.CreateDirectory(Path.GetDirectoryName(dll)!);
+		File.WriteAllText(dll, "not an assembly");
+		var (process, rpc) = await ServerFixture.StartAsync(null, basePath, basePath);
+
+		await Assert.ThrowsAsync<RemoteInvocationException>(() => ChangeProjectAsync(rpc, Path.Combine(basePath, "App.csproj")).WaitAsync(TimeSpan.FromSeconds(30)));
+
+		await rpc.NotifyAsync("exit");
+		await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+		Directory.Delete(basePath, true);
 	}
 }

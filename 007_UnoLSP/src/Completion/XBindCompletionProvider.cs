@@ -49,6 +49,12 @@ public class XBindCompletionProvider : ICompletionProvider
 			return [];
 		}
 
+		// A caret past the value, after its closing quote, is left to the other providers.
+		if (position > data.Length)
+		{
+			return null;
+		}
+
 		string part = data[..position];
 		// The text before the caret is cut at its last space, '=' or ','; for "{x:Bind Mode=" the
 		// cut keeps the whole "Mode=", which selects binding modes.

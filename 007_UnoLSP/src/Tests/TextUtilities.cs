@@ -63,6 +63,12 @@ namespace Uno.LSP.Tests
 					}
 					else
 					{
+						// A lone '\r' before this character closed its line.
+						if (lastCarriageReturn)
+						{
+							lineLengths.Add(prev);
+							prev = 0;
+						}
 						prev++;
 						lastCarriageReturn = false;
 					}

@@ -92,19 +92,25 @@ namespace Uno.LanguageServer
 					if (_currentProjectPath != projectPath)
 					{
 
-						// The new path is recorded before the host starts, so if startup throws, a
-						// retry with the same path is skipped.
-						_currentProjectPath = projectPath;
 						if (_worker != null)
 						{
 							// Disposing the old worker tells its host to exit before a new host
-							// process is started.
+							// process is started; its open documents, with their current text, wait
+							// for the new worker.
 							_worker.Dispose();
+							foreach (var (uri, document) in _worker._documents)
+							{
+								_pendingOpenDocuments.Enqueue(new DidOpenTextDocumentParams { TextDocument = new TextDocumentItem { Uri = uri, LanguageId = "xaml", Text = document.Text } });
+							}
+							_worker = null;
 						}
 						_roslynServer = await this.CreateRoslynServerAsync();
 
 						_worker = new Worker(_serviceProvider, _roslynServer!, this);
 						await _worker.InitializeAsync(projectPath, targetFramework);
+						// The path is recorded once the project is loaded, so if startup throws, a
+						// retry with the same path starts again.
+						_currentProjectPath = projectPath;
 
 						// Replay happens inside the lock, so no open or change can slip in between
 						// worker creation and the replay.
@@ -180,6 +186,12 @@ namespace Uno.LanguageServer
 			{
 				_worker.Dispose();
 			}
+			_rpc?.Dispose();
+			_pipeServer?.Dispose();
+			// Exit and the host's stop both dispose the workspace; the process is waited for once.
+			_process?.WaitForExit();
+			_process?.Dispose();
+			_process = null;
 		}
 
 		/// <summary>
@@ -224,6 +236,10 @@ namespace Uno.LanguageServer
 				throw new InvalidOperationException($"Unable to find Uno.LSP.Roslyn.Host.dll in known paths ({Environment.CurrentDirectory})");
 			}
 
+			// The previous host was told to exit; its connection and process handle are released.
+			_rpc?.Dispose();
+			_pipeServer?.Dispose();
+			_process?.Dispose();
 			StartProcess(info, paths, guid);
 
 			_pipeServer = new NamedPipeClientStream(
@@ -233,9 +249,17 @@ namespace Uno.LanguageServer
 				PipeOptions.Asynchronous | PipeOptions.WriteThrough);
 
 			_logger.LogTrace("Connecting to Roslyn Host...");
-			// Waits with no timeout, so a host that never opens the pipe leaves this call, and the
-			// workspace lock, pending.
-			await _pipeServer.ConnectAsync();
+			// Waits with no timeout, until the host opens the pipe or exits first.
+			using (var hostExited = new CancellationTokenSource())
+			{
+				var connecting = _pipeServer.ConnectAsync(hostExited.Token);
+				if (await Task.WhenAny(connecting, _process!.WaitForExitAsync()) != connecting)
+				{
+					hostExited.Cancel();
+					throw new InvalidOperationException($"The Roslyn host exited ({_process.ExitCode}) before opening its pipe");
+				}
+				await connecting;
+			}
 			_logger.LogTrace("Connected to Roslyn Host");
 
 			// Attaching this object lets the host call back methods marked JsonRpcMethod, such as
@@ -268,7 +292,7 @@ namespace Uno.LanguageServer
 			private readonly Workspace _parent;
 			private readonly ILogger<Worker> _logger;
 			private readonly ICompletionProvider[] _completionProviders;
-			private Dictionary<Uri, OpenedDocument> _documents = new();
+			internal Dictionary<Uri, OpenedDocument> _documents = new();
 
 			public Worker(IServiceProvider serviceProvider, IRoslynServer server, Workspace parent)
 			{

@@ -186,9 +186,18 @@ namespace Uno.LanguageServer
 			{
 				_worker.Dispose();
 			}
+			ReleaseHost();
+		}
+
+		/// <summary>
+		/// Closes the connection to the host, which was told to exit, waits for its process and
+		/// releases it. Exit and the host's stop both dispose the workspace, so a second call finds
+		/// no process to wait for.
+		/// </summary>
+		private void ReleaseHost()
+		{
 			_rpc?.Dispose();
 			_pipeServer?.Dispose();
-			// Exit and the host's stop both dispose the workspace; the process is waited for once.
 			_process?.WaitForExit();
 			_process?.Dispose();
 			_process = null;
@@ -236,10 +245,7 @@ namespace Uno.LanguageServer
 				throw new InvalidOperationException($"Unable to find Uno.LSP.Roslyn.Host.dll in known paths ({Environment.CurrentDirectory})");
 			}
 
-			// The previous host was told to exit; its connection and process handle are released.
-			_rpc?.Dispose();
-			_pipeServer?.Dispose();
-			_process?.Dispose();
+			ReleaseHost();
 			StartProcess(info, paths, guid);
 
 			_pipeServer = new NamedPipeClientStream(

@@ -12,7 +12,7 @@ var app = Path.Combine(root, "examples", "Sample", "Sample.App");
 var pipeName = Guid.NewGuid().ToString();
 
 using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-var server = Process.Start("dotnet", $"\"{Path.Combine(root, "004_UnoLanguageServer", "bin", "Debug", "net10.0", "Uno.LanguageServer.dll")}\" --pipe={pipeName} \"--basePath={root}\"");
+var server = Process.Start("dotnet", $"\"{Path.Combine(root, "src", "Uno.LanguageServer", "bin", "Debug", "net10.0", "Uno.LanguageServer.dll")}\" --pipe={pipeName} \"--basePath={root}\"");
 await pipe.WaitForConnectionAsync();
 
 var rpc = new JsonRpc(pipe);

@@ -192,7 +192,7 @@ internal class RoslynServerTarget : IRoslynServer
 			{
 				foreach (var x in values)
 				{
-					var clrNamespace = x.KeyNamespace;
+					var clrNamespace = x.Namespace;
 					FindTypeMemberValues(p, result, currentState, clrNamespace);
 				}
 			}
@@ -243,7 +243,7 @@ internal class RoslynServerTarget : IRoslynServer
 						if (events[0] is IEventSymbol { Type: INamedTypeSymbol { DelegateInvokeMethod: { } invokeMethod } })
 						{
 							var parameters = invokeMethod.Parameters;
-							var parameterTypes = parameters.Select(@in => @in.Type.GetFullMetadataName()).ToArray();
+							var parameterTypes = parameters.Select(parameter => parameter.Type.GetFullMetadataName()).ToArray();
 							var returnType = invokeMethod.ReturnType.GetFullMetadataName();
 
 
@@ -256,7 +256,7 @@ internal class RoslynServerTarget : IRoslynServer
 								.Where(m => !m.IsStatic)
 								.Where(m => m.ReturnType.GetFullMetadataName() == returnType)
 								.Where(m => m.Parameters
-									.Select(@is => @is.Type.GetFullMetadataName())
+									.Select(parameter => parameter.Type.GetFullMetadataName())
 									.SequenceEqual(parameterTypes)
 								);
 
@@ -318,7 +318,7 @@ internal class RoslynServerTarget : IRoslynServer
 			{
 				foreach (var x in values)
 				{
-					var clrNamespace = x.Item1;
+					var clrNamespace = x.Namespace;
 					if (currentState.TypeNamespaceLookup.TryGetValue(clrNamespace, out var types))
 					{
 						var type = types.FirstOrDefault(t => t.Name.Equals(p.TypeName ?? ""));
@@ -445,7 +445,7 @@ internal class RoslynServerTarget : IRoslynServer
 			{
 				foreach (var ns in namespaces)
 				{
-					if (currentState.TypeNamespaceLookup.TryGetValue(ns.KeyNamespace, out var type))
+					if (currentState.TypeNamespaceLookup.TryGetValue(ns.Namespace, out var type))
 					{
 						var match = type.FirstOrDefault(t => t.Name.Equals(typeName ?? ""));
 						if (match is not null)
@@ -469,7 +469,7 @@ internal class RoslynServerTarget : IRoslynServer
 	{
 		if (sharedState.KnownNamespaces.TryGetValue(xmlNs, out var matchedTypes))
 		{
-			return matchedTypes.Select(n => n.KeyNamespace).ToArray();
+			return matchedTypes.Select(n => n.Namespace).ToArray();
 		}
 
 		// An xmlns with no registration is treated as a plain CLR namespace name.
@@ -584,7 +584,7 @@ internal class RoslynServerTarget : IRoslynServer
 	}
 
 
-	private static Dictionary<string, (string KeyNamespace, string ValueAssembly)[]> BuildKnownNamespaces(Compilation compilation)
+	private static Dictionary<string, (string Namespace, string Assembly)[]> BuildKnownNamespaces(Compilation compilation)
 	{
 		var xmlnsDefinitionAttribute = compilation.GetTypeByMetadataName("System.Windows.Markup.XmlnsDefinitionAttribute");
 
@@ -621,9 +621,9 @@ internal class RoslynServerTarget : IRoslynServer
 			.ToDictionary(v => v.Key, v => v.Select(reg => (reg.ns, reg.assembly)).ToArray());
 	}
 
-	private static bool IsProjectFile(string changeFileExtensions)
+	private static bool IsProjectFile(string extension)
 	{
-		return MsbuildExtensions.Contains(changeFileExtensions);
+		return MsbuildExtensions.Contains(extension);
 	}
 
 	private HashSet<string> GetProjectFiles(string projectPath, string configuration, string targetFramework)
@@ -839,7 +839,7 @@ internal class RoslynServerTarget : IRoslynServer
 
 	private record SharedState(
 		Compilation? Compilation = null,
-		Dictionary<string, (string KeyNamespace, string ValueAssembly)[]>? KnownNamespaces = null,
+		Dictionary<string, (string Namespace, string Assembly)[]>? KnownNamespaces = null,
 		IReadOnlyDictionary<string, INamedTypeSymbol[]>? TypeNamespaceLookup = null,
 		Project? Project = null,
 		Workspace? Workspace = null)

@@ -81,7 +81,7 @@ namespace Uno.LanguageServer
         private readonly IHostApplicationLifetime _applicationLifeTime;
         private readonly Microsoft.Extensions.Configuration.IConfiguration _configuration;
         private Server _server;
-        private NamedPipeClientStream _pipeServer;
+        private NamedPipeClientStream _pipe;
 
         public LanguageServerHost(IServiceProvider services,
             Microsoft.Extensions.Logging.ILogger<LanguageServerHost> logger,
@@ -98,14 +98,14 @@ namespace Uno.LanguageServer
         {
             var basePath = _configuration["basePath"];
             var pipe = _configuration["pipe"];
-            _pipeServer = new NamedPipeClientStream(
+            _pipe = new NamedPipeClientStream(
                 ".",
                 pipe.Replace(@"\\.\pipe\", ""),
                 PipeDirection.InOut,
                 PipeOptions.Asynchronous | PipeOptions.WriteThrough);
             // Waits with no timeout, so startup blocks until the editor opens the pipe.
-            await _pipeServer.ConnectAsync();
-            _server = new Server(_services, _pipeServer, _pipeServer, basePath, null);
+            await _pipe.ConnectAsync();
+            _server = new Server(_services, _pipe, _pipe, basePath, null);
             // Losing the editor connection stops the whole host, which then calls StopAsync.
             _server.Disconnected += (s, e) => _applicationLifeTime.StopApplication();
         }

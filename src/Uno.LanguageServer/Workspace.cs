@@ -41,7 +41,7 @@ namespace Uno.LanguageServer
 		/// </summary>
 		private Queue<DidOpenTextDocumentParams> _pendingOpenDocuments = new();
 		private Worker? _worker;
-		private NamedPipeClientStream? _pipeServer;
+		private NamedPipeClientStream? _pipe;
 		private string? _currentProjectPath;
 		private Process? _process;
 
@@ -197,7 +197,7 @@ namespace Uno.LanguageServer
 		private void ReleaseHost()
 		{
 			_rpc?.Dispose();
-			_pipeServer?.Dispose();
+			_pipe?.Dispose();
 			_process?.WaitForExit();
 			_process?.Dispose();
 			_process = null;
@@ -248,7 +248,7 @@ namespace Uno.LanguageServer
 			ReleaseHost();
 			StartProcess(info, paths, guid);
 
-			_pipeServer = new NamedPipeClientStream(
+			_pipe = new NamedPipeClientStream(
 				".",
 				guid.ToString(),
 				PipeDirection.InOut,
@@ -258,7 +258,7 @@ namespace Uno.LanguageServer
 			// Waits with no timeout, until the host opens the pipe or exits first.
 			using (var hostExited = new CancellationTokenSource())
 			{
-				var connecting = _pipeServer.ConnectAsync(hostExited.Token);
+				var connecting = _pipe.ConnectAsync(hostExited.Token);
 				if (await Task.WhenAny(connecting, _process!.WaitForExitAsync()) != connecting)
 				{
 					hostExited.Cancel();
@@ -270,7 +270,7 @@ namespace Uno.LanguageServer
 
 			// Attaching this object lets the host call back methods marked JsonRpcMethod, such as
 			// reportEvent.
-			_rpc = new JsonRpc(_pipeServer);
+			_rpc = new JsonRpc(_pipe);
 			_rpc.AddLocalRpcTarget<ILanguageServer>(this, null);
 			_roslynServer = _rpc.Attach<IRoslynServer>();
 			_rpc.StartListening();

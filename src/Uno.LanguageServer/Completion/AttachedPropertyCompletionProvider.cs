@@ -27,15 +27,15 @@ namespace Uno.LSP.Completion
 			// attribute yields null so other providers can answer.
 			if (xmlAttribute is null || !xmlAttribute.NameNode.LocalName.EndsWith("."))
 				return null;
-			var attributeSplit = xmlAttribute.GetXmlNamespace() ?? "";    // x:
+			var attributePrefix = xmlAttribute.GetXmlNamespace() ?? "";    // x:
 			// For "Grid." the split gives ["Grid", ""], so element 0 is the owner type name.
 			var attributeTypeSplit = xmlAttribute.GetSimpleName()?.Split(".");        // Grid.
-			var attrbuteType = attributeTypeSplit?[0];  // Grid
+			var attributeType = attributeTypeSplit?[0];  // Grid
 			// The prefix resolves to an XML namespace in scope; without one, no lookup is made.
-			var attributeNs = XmlDocument.FindNamespace(xmlAttribute, attributeSplit);
-			if (attributeNs != null && attrbuteType != null)
+			var attributeNs = XmlDocument.FindNamespace(xmlAttribute, attributePrefix);
+			if (attributeNs != null && attributeType != null)
 			{
-				var result = await context.Server.FindAttachedPropertiesAsync(new Roslyn.Messages.FindAttachedPropertiesParams { XmlNs = attributeNs, TypeName = attrbuteType });
+				var result = await context.Server.FindAttachedPropertiesAsync(new Roslyn.Messages.FindAttachedPropertiesParams { XmlNs = attributeNs, TypeName = attributeType });
 				if (result.Symbols != null)
 				{
 					return result.Symbols.Select(s => new CompletionItem

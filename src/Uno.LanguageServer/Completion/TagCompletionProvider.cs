@@ -24,12 +24,12 @@ namespace Uno.LSP.Completion
 			// block.
 			if (context.Node is SyntaxTrivia || context.Node != null) // We're inside some tags
 			{
-				var xmlAttribute = context.Node.AncestorNodes(true).OfType<XmlElementStartTagSyntax>().FirstOrDefault();
+				var startTag = context.Node.AncestorNodes(true).OfType<XmlElementStartTagSyntax>().FirstOrDefault();
 				// At the tag's first character no type name has been typed yet, so nothing is
 				// suggested there.
-				if (xmlAttribute != null && context.Position != xmlAttribute.Start) // unless we're at the beginning of the tag
+				if (startTag != null && context.Position != startTag.Start) // unless we're at the beginning of the tag
 				{
-					var typeCompletions = await FindTypeCompletionForStartTagAsync(xmlAttribute, context);
+					var typeCompletions = await FindTypeCompletionForStartTagAsync(startTag, context);
 					if (typeCompletions != null)
 						return typeCompletions;
 				}

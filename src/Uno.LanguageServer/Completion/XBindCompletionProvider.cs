@@ -79,7 +79,7 @@ public class XBindCompletionProvider : ICompletionProvider
 			return [];
 		}
 
-		var dataTypeNode = context.Node!.AncestorNodes(true).
+		var elementNode = context.Node!.AncestorNodes(true).
 			OfType<IXmlElementSyntax>().
 			FirstOrDefault();
 
@@ -107,8 +107,8 @@ public class XBindCompletionProvider : ICompletionProvider
 			}
 		}
 
-		if (dataTypeNode is XmlNodeSyntax synTax &&
-			synTax.FindNodeDetails() is { } details)
+		if (elementNode is XmlNodeSyntax elementSyntax &&
+			elementSyntax.FindNodeDetails() is { } details)
 		{
 			var find = await context.Server.FindXBindAsync(new FindXBindParams()
 			{

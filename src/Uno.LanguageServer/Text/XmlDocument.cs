@@ -12,7 +12,7 @@ namespace Uno.LSP.Text
 		/// Splits a prefixed name such as "x:Key" into prefix "x" and name "Key"; nodes without a
 		/// name take the prefix from an XmlPrefixSyntax parent and leave name empty.
 		/// </summary>
-		public static (string? NamePrefix, string? XmlNs, string? Name, string? xmlName)? FindNodeDetails(this XmlNodeSyntax? node)
+		public static (string? NamePrefix, string? XmlNs, string? Name, string? XmlName)? FindNodeDetails(this XmlNodeSyntax? node)
 		{
 			var ns = "";
 			var name = "";

@@ -224,7 +224,7 @@ internal class RoslynServerTarget : IRoslynServer
 					var pr = properties[0] as IPropertySymbol;
 					if (pr is not null && pr.Type.TypeKind == TypeKind.Enum)
 					{
-						var enumValues = pr?.Type.GetMembers().Where(m => m.Kind == SymbolKind.Field).ToArray();
+						var enumValues = pr.Type.GetMembers().Where(m => m.Kind == SymbolKind.Field).ToArray();
 						result.Symbols = enumValues.Select(m => new RoslynSymbol { Name = m.Name, SymbolType = m.Kind.ToString() }).ToArray();
 					}
 
@@ -275,7 +275,6 @@ internal class RoslynServerTarget : IRoslynServer
 		var result = new FindXBindResult();
 
 		var currentState = _sharedState;
-		var (comp, _, _, _, _) = currentState;
 
 		if (p.TypeName == null || p.XmlNs == null)
 		{
@@ -295,7 +294,7 @@ internal class RoslynServerTarget : IRoslynServer
 		// produced no suggestions.
 		if (p.DocumentClassName is { } doc && result.Symbols == null)
 		{
-			var documentType = comp?.GetTypeByMetadataName(doc);
+			var documentType = currentState.Compilation?.GetTypeByMetadataName(doc);
 
 			if (documentType is not null)
 			{
@@ -361,7 +360,7 @@ internal class RoslynServerTarget : IRoslynServer
 										new RoslynSymbol
 											{
 												Name = expected,
-												SymbolType = SymbolKind.Property.ToString("g")
+												SymbolType = SymbolKind.Property.ToString()
 											});
 								}
 							}
@@ -441,13 +440,13 @@ internal class RoslynServerTarget : IRoslynServer
 	{
 		if (xmlns is { } && currentState.IsValid())
 		{
-			if (currentState.KnownNamespaces.TryGetValue(xmlns ?? "", out var namespaces))
+			if (currentState.KnownNamespaces.TryGetValue(xmlns, out var namespaces))
 			{
 				foreach (var ns in namespaces)
 				{
 					if (currentState.TypeNamespaceLookup.TryGetValue(ns.Namespace, out var type))
 					{
-						var match = type.FirstOrDefault(t => t.Name.Equals(typeName ?? ""));
+						var match = type.FirstOrDefault(t => t.Name.Equals(typeName));
 						if (match is not null)
 						{
 							return match;
@@ -480,7 +479,6 @@ internal class RoslynServerTarget : IRoslynServer
 	{
 		var project = _sharedState?.Project;
 		var workspace = _sharedState?.Workspace;
-		var comp = _sharedState?.Compilation;
 		var incremental = false;
 		if (project is not null && changedFile is not null)
 		{
@@ -516,7 +514,7 @@ internal class RoslynServerTarget : IRoslynServer
 			(project, workspace) = await RoslynHelper.LoadProjectAsync(_logger, projectPath, configuration, targetFramework);
 		}
 
-		comp = await project.GetCompilationAsync();
+		var comp = await project.GetCompilationAsync();
 		if (comp is not null)
 		{
 
@@ -617,7 +615,6 @@ internal class RoslynServerTarget : IRoslynServer
 		// Registrations are grouped by XML namespace, so one xmlns maps to every CLR namespace
 		// declared for it across references.
 		return registrations.GroupBy(registration => registration.xmlns)
-			.Select(xmlnsGroup => xmlnsGroup)
 			.ToDictionary(v => v.Key, v => v.Select(reg => (reg.ns, reg.assembly)).ToArray());
 	}
 
@@ -831,8 +828,7 @@ internal class RoslynServerTarget : IRoslynServer
 			})
 			.Where(a => !string.IsNullOrEmpty(a.fullName))
 			.GroupBy(a => a.fullName, a => a.type)
-			.Select(names => new { names.Key, names })
-			.ToDictionary(k => k.Key, p => p.names.AsEnumerable().ToArray());
+			.ToDictionary(names => names.Key, names => names.ToArray());
 	}
 
 	private record FileChangedEvent(string FilePath, bool Deleted);

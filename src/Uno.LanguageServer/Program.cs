@@ -47,7 +47,7 @@ namespace Uno.LanguageServer
                     var logLevelValue = context.Configuration["logLevel"];
                     // An absent or unparsable "logLevel" leaves the default minimum level in
                     // place.
-                    if(Enum.TryParse<Microsoft.Extensions.Logging.LogLevel>(logLevelValue, out var parsedLogLevel))
+                    if(Enum.TryParse<LogLevel>(logLevelValue, out var parsedLogLevel))
                     {
                         b.SetMinimumLevel(parsedLogLevel);
                     }
@@ -77,16 +77,16 @@ namespace Uno.LanguageServer
     internal class LanguageServerHost : IHostedService
     {
         private readonly IServiceProvider _services;
-        private readonly Microsoft.Extensions.Logging.ILogger<LanguageServerHost> _logger;
+        private readonly ILogger<LanguageServerHost> _logger;
         private readonly IHostApplicationLifetime _applicationLifeTime;
-        private readonly Microsoft.Extensions.Configuration.IConfiguration _configuration;
+        private readonly IConfiguration _configuration;
         private Server _server;
         private NamedPipeClientStream _pipe;
 
         public LanguageServerHost(IServiceProvider services,
-            Microsoft.Extensions.Logging.ILogger<LanguageServerHost> logger,
+            ILogger<LanguageServerHost> logger,
             IHostApplicationLifetime lifeTime,
-            Microsoft.Extensions.Configuration.IConfiguration configuration)
+            IConfiguration configuration)
         {
             _services = services;
             _logger = logger;

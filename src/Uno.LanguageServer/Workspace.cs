@@ -302,9 +302,9 @@ namespace Uno.LanguageServer
 
 			public Worker(IServiceProvider serviceProvider, IRoslynServer server, Workspace parent)
 			{
-				_serviceProvider = serviceProvider ?? throw new System.ArgumentNullException(nameof(serviceProvider));
-				_server = server ?? throw new System.ArgumentNullException(nameof(server));
-				_parent = parent ?? throw new System.ArgumentNullException(nameof(parent));
+				_serviceProvider = serviceProvider ?? throw new ArgumentNullException(nameof(serviceProvider));
+				_server = server ?? throw new ArgumentNullException(nameof(server));
+				_parent = parent ?? throw new ArgumentNullException(nameof(parent));
 				_logger = serviceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<Worker>();
 
 				// Providers are asked in ascending Order; the first to return a non-null array
@@ -337,7 +337,6 @@ namespace Uno.LanguageServer
 
 			internal async Task<CompletionItem[]?> OnTextDocumentCompletionAsync(CompletionParams parameter)
 			{
-				var triggerCharacter = parameter.Context?.TriggerCharacter;
 				if (_server != null && _documents.TryGetValue(parameter.TextDocument.Uri, out var document))
 				{
 					var context = new TextCompletionContext(parameter, document, _server);

@@ -43,7 +43,7 @@ namespace Uno.LSP.Completion
 						Label = s.Name ?? "<Unknown>",
 						InsertText = s.Name,
 						Kind = s.SymbolType.ToCompletionItemKind()
-					}).ToList().ToArray();
+					}).ToArray();
 				}
 			}
 

@@ -117,7 +117,7 @@ public class XBindCompletionProvider : ICompletionProvider
 				XmlNs = details.XmlNs,
 				TypeName = details.Name,
 				PropertyName = propertyName,
-				DocumentClassName = GetDocumentClassName(context.OpenedDocument)
+				DocumentClassName = documentClassName
 			});
 
 			if (find.Symbols is not null)

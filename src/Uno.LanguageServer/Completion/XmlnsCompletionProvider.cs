@@ -2,7 +2,6 @@ using System.Linq;
 using Microsoft.Language.Xml;
 using Microsoft.VisualStudio.LanguageServer.Protocol;
 using Uno.LanguageServer;
-using Uno.LSP.Completion;
 using Uno.LSP.Roslyn.Messages;
 using Uno.LSP.Text;
 
@@ -48,9 +47,6 @@ internal class XmlnsCompletionProvider : ICompletionProvider
 
 		var attribute = context.Node!.AncestorNodes(true).OfType<XmlAttributeSyntax>().First();
 		var localName = attribute.NameNode.LocalName ?? "";
-		// Unused; the preselected match comes from the lowercased lookup below.
-		var suggested = CommonNamespaces
-			.FirstOrDefault(p => string.Equals(p.Key, localName, StringComparison.OrdinalIgnoreCase));
 		var results = new List<CompletionItem>();
 		// Keys are lowercase, so lowercasing the typed prefix makes the lookup case-insensitive;
 		// the match is added first and preselected.

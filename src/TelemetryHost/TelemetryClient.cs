@@ -61,7 +61,7 @@ internal static class TelemetryClient
             // data.
             var props = properties is null
                 ? new Dictionary<string, string>()
-                : new Dictionary<string, string>(properties!);
+                : new Dictionary<string, string>(properties);
 
             // These keys are written after the copy, so they overwrite any same-named caller
             // properties.

@@ -110,7 +110,7 @@ internal class RoslynServerTarget : IRoslynServer
 	[JsonRpcMethod("findNamespacesStartingWith")]
 	public async Task<FindNamespacesStartingWithResult> FindNamespacesStartingWithAsync(FindNamespacesStartingWithParams p)
 	{
-		_logger.LogTrace("RoslynServerTarget.FindTypeNameStartingWithAsync");
+		_logger.LogTrace("RoslynServerTarget.FindNamespacesStartingWithAsync");
 		var result = new FindNamespacesStartingWithResult();
 		var currentState = _sharedState;
 		if (currentState.IsValid())
@@ -183,7 +183,7 @@ internal class RoslynServerTarget : IRoslynServer
 
 	public async Task<FindTypeMemberValuesResult> FindTypeMemberValuesAsync(FindTypeMemberValuesParams p)
 	{
-		_logger.LogTrace("RoslynServerTarget.FindPropertyValuesAsync");
+		_logger.LogTrace("RoslynServerTarget.FindTypeMemberValuesAsync");
 		var result = new FindTypeMemberValuesResult();
 		var currentState = _sharedState;
 		if (currentState.IsValid() && p.XmlNs is not null)
@@ -307,7 +307,7 @@ internal class RoslynServerTarget : IRoslynServer
 	
 	public async Task<FindAttachedPropertiesResult> FindAttachedPropertiesAsync(FindAttachedPropertiesParams p)
 	{
-		_logger.LogTrace("RoslynServerTarget.FindTypeMemberNameStartingWithAsync");
+		_logger.LogTrace("RoslynServerTarget.FindAttachedPropertiesAsync");
 
 		var result = new FindAttachedPropertiesResult();
 		var currentState = _sharedState;

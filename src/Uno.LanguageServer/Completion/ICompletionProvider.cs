@@ -5,7 +5,7 @@ using Microsoft.VisualStudio.LanguageServer.Protocol;
 public interface ICompletionProvider
 {
 	/// <summary>
-	/// Ranking among providers; this provider's value is 0, XBindCompletionProvider's is 1.
+	/// Ranking among providers: they are asked in ascending order, XmlnsCompletionProvider (0) first.
 	/// </summary>
 	int Order { get; }
 	/// <summary>

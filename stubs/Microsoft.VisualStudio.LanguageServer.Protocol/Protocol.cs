@@ -121,13 +121,6 @@ public class DidChangeTextDocumentParams
 }
 
 [DataContract]
-public class CompletionContext
-{
-	[DataMember(Name = "triggerCharacter", EmitDefaultValue = false)]
-	public string? TriggerCharacter { get; set; }
-}
-
-[DataContract]
 public class CompletionParams
 {
 	[DataMember(Name = "textDocument")]
@@ -135,9 +128,6 @@ public class CompletionParams
 
 	[DataMember(Name = "position")]
 	public Position Position { get; set; } = null!;
-
-	[DataMember(Name = "context", EmitDefaultValue = false)]
-	public CompletionContext? Context { get; set; }
 }
 
 [DataContract]
